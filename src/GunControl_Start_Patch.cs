@@ -9,15 +9,40 @@
  * enable.
  */
 using HarmonyLib;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace TouhouWeaponsMod
 {
-    [HarmonyPatch(typeof(GunControl), "Start")]
     [HarmonyPatch(typeof(GunControl), "NoWeapon")]
+    public static class GunControl_NoWeapon_Patch
+    {
+        static void Postfix()
+        {
+            // Clearing both flags stops the Update postfix from re-showing the custom roots on the
+            // next frame.
+            GunControl_Start_Patch.IsSlot7Equipped = false;
+            GunControl_Start_Patch.IsSlot8Equipped = false;
+
+            // Hide custom roots if deactivated
+            if (GunControl_Start_Patch.ActiveHakkero != null) GunControl_Start_Patch.ActiveHakkero.SetActive(false);
+            if (GunControl_Start_Patch.ActiveGohei != null) GunControl_Start_Patch.ActiveGohei.SetActive(false);
+            if (GunControl_Start_Patch.ActiveKnives != null) GunControl_Start_Patch.ActiveKnives.SetActive(false);
+            if (GunControl_Start_Patch.ActiveOkuuRod != null) GunControl_Start_Patch.ActiveOkuuRod.SetActive(false);
+        }
+    }
+
+    [HarmonyPatch(typeof(GunControl))]
     public static class GunControl_Start_Patch
     {
+        static IEnumerable<MethodBase> TargetMethods()
+        {
+            yield return AccessTools.Method(typeof(GunControl), "Start");
+            yield return AccessTools.Method(typeof(GunControl), "NoWeapon");
+        }
+
         /// <summary>
         /// Shared state read by CustomWeaponStateSync; Postfix resets both slot flags, both
         /// variations and the Hakkero, Gohei and Okuu references on every run before rebuilding.

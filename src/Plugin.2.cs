@@ -171,8 +171,8 @@ namespace TouhouWeaponsMod
                 else
                 {
                     // Unlike slot 8, slot 7 cycles with no check that the models exist. From 0 it
-                    // goes to 1 and from 1 back to 0.
-                    GunControl_Start_Patch.Slot7Variation = (GunControl_Start_Patch.Slot7Variation + 1) % 2;
+                    // goes to 1, then 2, and from 2 back to 0.
+                    GunControl_Start_Patch.Slot7Variation = (GunControl_Start_Patch.Slot7Variation + 1) % 3;
                     TouhouWeaponsMod.GunControl_Update_Patch.UpdateSlot7ActiveState(__instance);
                 }
                 return;
@@ -180,7 +180,7 @@ namespace TouhouWeaponsMod
 
             if (GunControl_Start_Patch.IsSlot7Equipped && nextPress)
             {
-                GunControl_Start_Patch.Slot7Variation = (GunControl_Start_Patch.Slot7Variation + 1) % 2;
+                GunControl_Start_Patch.Slot7Variation = (GunControl_Start_Patch.Slot7Variation + 1) % 3;
                 TouhouWeaponsMod.GunControl_Update_Patch.UpdateSlot7ActiveState(__instance);
                 return;
             }

@@ -209,24 +209,6 @@ namespace TouhouWeaponsMod
         }
     }
 
-    [HarmonyPatch(typeof(GunControl), "NoWeapon")]
-    public static class GunControl_NoWeapon_Patch
-    {
-        static void Postfix()
-        {
-            // Clearing both flags stops the Update postfix from re-showing the custom roots on the
-            // next frame.
-            GunControl_Start_Patch.IsSlot7Equipped = false;
-            GunControl_Start_Patch.IsSlot8Equipped = false;
-
-            // Hide custom roots if deactivated
-            if (GunControl_Start_Patch.ActiveHakkero != null) GunControl_Start_Patch.ActiveHakkero.SetActive(false);
-            if (GunControl_Start_Patch.ActiveGohei != null) GunControl_Start_Patch.ActiveGohei.SetActive(false);
-            if (GunControl_Start_Patch.ActiveKnives != null) GunControl_Start_Patch.ActiveKnives.SetActive(false);
-            if (GunControl_Start_Patch.ActiveOkuuRod != null) GunControl_Start_Patch.ActiveOkuuRod.SetActive(false);
-        }
-    }
-
     [HarmonyPatch(typeof(GunControl), "Start")]
     public static class GunControl_Start_Patch
     {

@@ -27,7 +27,7 @@ namespace UnityEngine
         {
             get
             {
-                if (ownMaterial == null || materialOwner != this)
+                if (ownMaterial == null || !ReferenceEquals(materialOwner, this))
                 {
                     ownMaterial = ownMaterial == null ? new Material() : new Material(ownMaterial);
                     materialOwner = this;
