@@ -88,7 +88,7 @@ namespace UnityEngine
             for (Type t = from.GetType(); t != null && t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if ((f.Attributes & FieldAttributes.NotSerialized) != 0 || f.IsInitOnly || (!f.IsPublic && t.Assembly != typeof(Object).Assembly)) continue;
+                    if (f.IsDefined(typeof(NonSerializedAttribute), false) || f.IsInitOnly || (!f.IsPublic && t.Assembly != typeof(Object).Assembly)) continue;
                     f.SetValue(to, Remap(f.GetValue(from), f.FieldType, map));
                 }
         }
