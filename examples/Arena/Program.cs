@@ -131,8 +131,8 @@ namespace Arena
                 case "scroll" when float.TryParse(arg, out float y): Input.Scroll(y); Frames(1); break;
                 case "frames" when int.TryParse(arg, out int n): Frames(n); break;
                 case "aim" when w.Length == 4: View.forward = new Vector3(float.Parse(w[1]), float.Parse(w[2]), float.Parse(w[3])); break;
-                case "die": Player.dead = true; Gun.gameObject.SetActive(false); break;
-                case "respawn": Player.dead = false; Player.hp = 100; Gun.gameObject.SetActive(true); break;
+                case "die": Player.dead = true; break;
+                case "respawn": Player.dead = false; Player.hp = 100; break;
                 case "shop": MonoSingleton<FistControl>.Instance.shopping = arg == "on"; break;
                 case "lock": GameStateManager.Instance.PlayerInputLocked = arg == "on"; break;
                 case "noweapon": Gun.NoWeapon(); break;
