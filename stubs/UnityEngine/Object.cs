@@ -15,7 +15,12 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool destroyed;
         [NonSerialized] string objectName = "";
-        public string name { get => objectName; set => objectName = value ?? ""; }
+        // A component's name is its GameObject's, as in the engine.
+        public string name
+        {
+            get => this is Component c && c.gameObject is not null ? c.gameObject.name : objectName;
+            set { if (this is Component c && c.gameObject is not null) c.gameObject.name = value; else objectName = value ?? ""; }
+        }
 
         static bool IsNull(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
@@ -75,7 +80,6 @@ namespace UnityEngine
                 if (c is Transform) continue;
                 var copy = (Component)Activator.CreateInstance(c.GetType(), true);
                 copy.gameObject = to;
-                copy.name = c.name;
                 to.components.Add(copy);
                 map[c] = copy;
             }
@@ -198,7 +202,6 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
             if (activeInHierarchy) StubEngine.Wake(c);
             return c;

@@ -1,0 +1,63 @@
+using System.IO;
+using UnityEngine;
+using Xunit;
+using P = TouhouWeaponsMod.GunControl_Start_Patch;
+
+namespace TouhouWeaponsMod.Tests
+{
+    public class RuleTests : ArenaTest
+    {
+        [Fact]
+        public void SorterTakesTheFirstMatchingKeywordAndTheFirstSpritePerSlot() => WithBundle(
+            "prefab SakuyaHandThrownKnife\nprefab OkuuRodMegaphone\nprefab ReisenIconHolder SpriteRenderer=blank\n"
+            + "sprite blank 4 4\nsprite sakuya_gohei_glow 4 4\nsprite knife_glow 4 4\n", () =>
+        {
+            Assert.Equal("SakuyaHandThrownKnife", Plugin.SakuyaHandPrefab.name);
+            Assert.Null(Plugin.SakuyaKnifePrefab);
+            Assert.Equal("OkuuRodMegaphone", Plugin.OkuuRodPrefab.name);
+            Assert.Null(Plugin.ReisenMegaphonePrefab);
+            Assert.Equal("ReisenIconHolder", Plugin.ReisenIcon.name);
+            Assert.Equal("sakuya_gohei_glow", Plugin.KnifeGlowIcon.name);
+            Assert.Null(Plugin.GoheiGlowIcon);
+        });
+
+        [Fact]
+        public void Slot8StaysOnTheRodWhenTheMegaphoneIsMissing()
+        {
+            string shipped = File.ReadAllText(System.IO.Path.Combine(System.AppContext.BaseDirectory, "touhouweapons"));
+            WithBundle(shipped.Replace("prefab ReisenMegaphone MeshRenderer\n  Shot AudioSource\n  AltShot AudioSource\n", ""), () =>
+            {
+                Assert.Null(Plugin.ReisenMegaphonePrefab);
+                NewArena();
+                Run("press 8", "press 8", "press E");
+                Assert.Equal(0, P.Slot8Variation);
+                Roots("Hakkero=off Gohei=off Knives=off OkuuRod=on Megaphone=none");
+            });
+        }
+
+        [Fact]
+        public void RestoreAfterUnlockIgnoresThatFramesKey()
+        {
+            Run("press 7", "shop on", "frames 1", "shop off", "press 8");
+            Assert.False(P.IsSlot8Equipped);
+            Roots("Hakkero=on Gohei=off Knives=off OkuuRod=off Megaphone=off");
+            Run("press 8");
+            Roots("Hakkero=off Gohei=off Knives=off OkuuRod=on Megaphone=off");
+        }
+
+        [Fact]
+        public void SolidWallStopsTheLunarShotAndATriggerDoesNot()
+        {
+            Run("press 8", "press 8", "frames 1");
+            GameObject wall = new GameObject("Wall");
+            wall.transform.position = new Vector3(0, 1.5f, 4);
+            BoxCollider box = wall.AddComponent<BoxCollider>();
+            box.size = new Vector3(4, 4, 0.2f);
+            Run("hold mouse0", "frames 1", "release mouse0", "frames 30");
+            Assert.Equal(5, Enemy("Filth").health);
+            box.isTrigger = true;
+            Run("hold mouse0", "frames 1");
+            Assert.Equal(2.5f, Enemy("Filth").health, 3);
+        }
+    }
+}
