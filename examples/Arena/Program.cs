@@ -93,7 +93,7 @@ namespace Arena
             return go;
         }
 
-        static GameObject Box(GameObject go, Vector3 position, Vector3 size, bool trigger = false)
+        public static GameObject Box(GameObject go, Vector3 position, Vector3 size, bool trigger = false)
         {
             go.transform.position = position;
             BoxCollider box = go.AddComponent<BoxCollider>();

@@ -14,7 +14,8 @@ namespace TouhouWeaponsMod.Tests
     public abstract class ArenaTest
     {
         static readonly StringWriter log = new StringWriter();
-        protected Arena.Arena A = new Arena.Arena();
+        protected static readonly string BundlePath = Path.Combine(AppContext.BaseDirectory, "touhouweapons");
+        protected Arena.Arena A;
 
         static ArenaTest()
         {
@@ -24,7 +25,7 @@ namespace TouhouWeaponsMod.Tests
 
         protected ArenaTest()
         {
-            Arena.Arena.Frames(1);
+            NewArena();
             log.GetStringBuilder().Clear();
         }
 
@@ -48,18 +49,17 @@ namespace TouhouWeaponsMod.Tests
         // Loads the plug-in again over the given bundle text (null: no bundle file), runs the check, then loads the shipped bundle again.
         protected static void WithBundle(string bundle, Action check)
         {
-            string path = Path.Combine(AppContext.BaseDirectory, "touhouweapons");
-            string shipped = File.ReadAllText(path);
+            string shipped = File.ReadAllText(BundlePath);
             try
             {
-                if (bundle == null) File.Delete(path);
-                else File.WriteAllText(path, bundle);
+                if (bundle == null) File.Delete(BundlePath);
+                else File.WriteAllText(BundlePath, bundle);
                 Reload();
                 check();
             }
             finally
             {
-                File.WriteAllText(path, shipped);
+                File.WriteAllText(BundlePath, shipped);
                 Reload();
             }
         }

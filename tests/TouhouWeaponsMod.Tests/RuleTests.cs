@@ -24,8 +24,7 @@ namespace TouhouWeaponsMod.Tests
         [Fact]
         public void Slot8StaysOnTheRodWhenTheMegaphoneIsMissing()
         {
-            string shipped = File.ReadAllText(System.IO.Path.Combine(System.AppContext.BaseDirectory, "touhouweapons"));
-            WithBundle(shipped.Replace("prefab ReisenMegaphone MeshRenderer\n  Shot AudioSource\n  AltShot AudioSource\n", ""), () =>
+            WithBundle(File.ReadAllText(BundlePath).Replace("prefab ReisenMegaphone MeshRenderer\n  Shot AudioSource\n  AltShot AudioSource\n", ""), () =>
             {
                 Assert.Null(Plugin.ReisenMegaphonePrefab);
                 NewArena();
@@ -49,10 +48,7 @@ namespace TouhouWeaponsMod.Tests
         public void SolidWallStopsTheLunarShotAndATriggerDoesNot()
         {
             Run("press 8", "press 8", "frames 1");
-            GameObject wall = new GameObject("Wall");
-            wall.transform.position = new Vector3(0, 1.5f, 4);
-            BoxCollider box = wall.AddComponent<BoxCollider>();
-            box.size = new Vector3(4, 4, 0.2f);
+            BoxCollider box = Arena.Arena.Box(new GameObject("Wall"), new Vector3(0, 1.5f, 4), new Vector3(4, 4, 0.2f)).GetComponent<BoxCollider>();
             Run("hold mouse0", "frames 1", "release mouse0", "frames 30");
             Assert.Equal(5, Enemy("Filth").health);
             box.isTrigger = true;
