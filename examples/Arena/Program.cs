@@ -80,9 +80,10 @@ namespace Arena
             Portal b = Box(new GameObject("PortalB"), new Vector3(40, 1.5f, -8), new Vector3(4, 4, 0.2f), true).AddComponent<Portal>();
             a.exit = b;
             b.exit = a;
-            GameObject blast = new GameObject("Explosion Malicious Railcannon");
-            blast.AddComponent<Explosion>().damage = 1;
-            blast.SetActive(false);
+            // The game's explosion prefab: active in itself, kept out of the running scene by its holder.
+            GameObject prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
+            Child(prefabs.transform, "Explosion Malicious Railcannon", Vector3.zero).AddComponent<Explosion>().damage = 1;
         }
 
         static GameObject Child(Transform parent, string name, Vector3 localPosition, int layer = 0)

@@ -189,6 +189,7 @@ namespace TouhouWeaponsMod.Tests
             Run("press 8", "frames 1");
             FireRod();
             Assert.Contains("SUBTERRANEAN SUN", Log);
+            Assert.Contains("[Game] Explosion at (0, 1.5, 6.75), size 14", Log);
             Assert.All(new[] { "Filth", "Stray", "Schism", "Soldier" }, name => Assert.True(Enemy(name).dead));
             Assert.False(Enemy("Maurice").dead);
         }

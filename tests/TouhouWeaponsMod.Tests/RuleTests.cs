@@ -45,6 +45,21 @@ namespace TouhouWeaponsMod.Tests
         }
 
         [Fact]
+        public void GunControlOffHidesTheRodAndOnRestoresItUnlessDead()
+        {
+            Run("press 8");
+            A.Gun.gameObject.SetActive(false);
+            Roots("Hakkero=off Gohei=off Knives=off OkuuRod=off Megaphone=off");
+            A.Gun.gameObject.SetActive(true);
+            Roots("Hakkero=off Gohei=off Knives=off OkuuRod=on Megaphone=off");
+            Assert.False(A.Revolver.activeSelf);
+            A.Gun.gameObject.SetActive(false);
+            Run("die");
+            A.Gun.gameObject.SetActive(true);
+            Roots("Hakkero=off Gohei=off Knives=off OkuuRod=off Megaphone=off");
+        }
+
+        [Fact]
         public void SolidWallStopsTheLunarShotAndATriggerDoesNot()
         {
             Run("press 8", "press 8", "frames 1");
