@@ -139,11 +139,11 @@ namespace TouhouWeaponsMod
 
             if (bundle != null)
             {
-                // These exact-name loads run after the name scan and overwrite its results for
-                // these three fields, so the asset names decide them.
-                MiniHakkeroPrefab = bundle.LoadAsset<GameObject>("MiniHakkeroWeapon");
-                GoheiPrefab = bundle.LoadAsset<GameObject>("GoheiWeapon");
-                DanmakuOrbPrefab = bundle.LoadAsset<GameObject>("DanmakuOrb");
+                // These exact-name loads run after the name scan and win over it for these three
+                // fields; a name the bundle lacks keeps what the scan stored.
+                MiniHakkeroPrefab = bundle.LoadAsset<GameObject>("MiniHakkeroWeapon") ?? MiniHakkeroPrefab;
+                GoheiPrefab = bundle.LoadAsset<GameObject>("GoheiWeapon") ?? GoheiPrefab;
+                DanmakuOrbPrefab = bundle.LoadAsset<GameObject>("DanmakuOrb") ?? DanmakuOrbPrefab;
                 Logger.LogInfo("Loaded MiniHakkero, Gohei, and DanmakuOrb from touhouweapons!");
             }
             else
@@ -523,16 +523,16 @@ namespace TouhouWeaponsMod
                 }
                 else
                 {
-                    // Press 7 again -> cycle Hakkero <-> Gohei
-                    GunControl_Start_Patch.Slot7Variation = (GunControl_Start_Patch.Slot7Variation + 1) % 2;
+                    // Press 7 again -> cycle Hakkero -> Gohei -> Knives
+                    GunControl_Start_Patch.Slot7Variation = (GunControl_Start_Patch.Slot7Variation + 1) % 3;
                     UpdateSlot7ActiveState(__instance);
                 }
             }
             else if (GunControl_Start_Patch.IsSlot7Equipped && (keyE || invNext))
             {
                 // E and the NextVariation action share one branch, so pressing both in one frame
-                // cycles only once. Cycles 0 → 1 → 0.
-                GunControl_Start_Patch.Slot7Variation = (GunControl_Start_Patch.Slot7Variation + 1) % 2;
+                // cycles only once. Cycles 0 → 1 → 2 → 0.
+                GunControl_Start_Patch.Slot7Variation = (GunControl_Start_Patch.Slot7Variation + 1) % 3;
                 UpdateSlot7ActiveState(__instance);
             }
             // Un-equip custom slots on numerical key 1-6 or scroll wheel change

@@ -163,11 +163,11 @@ namespace TouhouWeaponsMod
 
             if (bundle != null)
             {
-                // These exact-name loads replace whatever the keyword scan stored for these three
-                // fields, so the bundle's asset names must match these strings for them to be set.
-                MiniHakkeroPrefab = bundle.LoadAsset<GameObject>("MiniHakkeroWeapon");
-                GoheiPrefab = bundle.LoadAsset<GameObject>("GoheiWeapon");
-                DanmakuOrbPrefab = bundle.LoadAsset<GameObject>("DanmakuOrb");
+                // These exact-name loads win over the keyword scan for these three fields; a name
+                // the bundle lacks keeps what the scan stored.
+                MiniHakkeroPrefab = bundle.LoadAsset<GameObject>("MiniHakkeroWeapon") ?? MiniHakkeroPrefab;
+                GoheiPrefab = bundle.LoadAsset<GameObject>("GoheiWeapon") ?? GoheiPrefab;
+                DanmakuOrbPrefab = bundle.LoadAsset<GameObject>("DanmakuOrb") ?? DanmakuOrbPrefab;
                 Logger.LogInfo("Loaded MiniHakkero, Gohei, and DanmakuOrb from touhouweapons!");
             }
             else

@@ -9,9 +9,10 @@ namespace TouhouWeaponsMod.Tests
     {
         [Fact]
         public void SorterTakesTheFirstMatchingKeywordAndTheFirstSpritePerSlot() => WithBundle(
-            "prefab SakuyaHandThrownKnife\nprefab OkuuRodMegaphone\nprefab ReisenIconHolder SpriteRenderer=blank\n"
+            "prefab SakuyaHandThrownKnife\nprefab OkuuRodMegaphone\nprefab ReisenIconHolder SpriteRenderer=blank\nprefab HakkeroModel\n"
             + "sprite blank 4 4\nsprite sakuya_gohei_glow 4 4\nsprite knife_glow 4 4\n", () =>
         {
+            Assert.Equal("HakkeroModel", Plugin.MiniHakkeroPrefab.name);
             Assert.Equal("SakuyaHandThrownKnife", Plugin.SakuyaHandPrefab.name);
             Assert.Null(Plugin.SakuyaKnifePrefab);
             Assert.Equal("OkuuRodMegaphone", Plugin.OkuuRodPrefab.name);
