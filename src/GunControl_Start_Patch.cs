@@ -70,12 +70,18 @@ namespace TouhouWeaponsMod
         /// </summary>
         static void Postfix(GunControl __instance)
         {
-            // Mirrors the controller's own disable and enable onto the custom roots.
-            __instance.gameObject.AddComponent<CustomWeaponStateSync>();
+            // Mirrors the controller's own disable and enable onto the custom roots; added once.
+            if (__instance.GetComponent<CustomWeaponStateSync>() == null) __instance.gameObject.AddComponent<CustomWeaponStateSync>();
 
             if (__instance == null || __instance.transform == null)
             {
                 return;
+            }
+
+            // A rebuild replaces the roots of the run before.
+            foreach (GameObject oldRoot in new[] { ActiveHakkero, ActiveGohei, ActiveKnives, ActiveOkuuRod, ActiveReisen })
+            {
+                if (oldRoot != null) UnityEngine.Object.Destroy(oldRoot);
             }
 
             // Starting from cleared flags means a rebuild begins with no custom slot selected.
