@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Linq;
 using UnityEngine;
@@ -277,22 +278,26 @@ namespace TouhouWeaponsMod
                     {
                         r.material.shader = Shader.Find("Sprites/Default");
                         r.material.color = new Color(1f, 0.35f, 0.05f, 0.22f);
+                        GameObject.Destroy(r.material, 0.65f);
                     }
                 }
             }
 
+            // Destroyed after the fade even if switching weapons stops the coroutine.
             StartCoroutine(FadeOutBeam(beamObj, 0.65f));
+            GameObject.Destroy(beamObj, 0.65f);
         }
 
         private void DamageEnemiesAlongSegment(Vector3 start, Vector3 dir, float distance)
         {
-            // Every collider hit counts separately, so a living enemy with several colliders
-            // inside the 2.2 radius can be damaged once per collider until it dies.
+            // A living enemy with several colliders inside the 2.2 radius is damaged once per
+            // segment.
             RaycastHit[] hits = Physics.SphereCastAll(start, 2.2f, dir, distance, enemyLayer);
+            HashSet<EnemyIdentifier> hitEnemies = new HashSet<EnemyIdentifier>();
             foreach (var hit in hits)
             {
                 var target = hit.collider.GetComponentInParent<EnemyIdentifier>();
-                if (target != null && !target.dead)
+                if (target != null && !target.dead && hitEnemies.Add(target))
                 {
                     bool wasAliveBefore = !target.dead;
                     target.DeliverDamage(target.gameObject, dir * 50f, hit.point, directBeamDamage, true, 0f, gameObject, false, false);
@@ -338,14 +343,15 @@ namespace TouhouWeaponsMod
                 StartCoroutine(SpawnFallbackNuclearDome(endPos, 18.0f, 0.6f));
             }
 
-            // This radius pass runs with either visual. Each enemy collider within 18 units takes
-            // 85 percent of directBeamDamage, 21.25 at the default 25, with knockback pointing
-            // away from the centre and tilted up by 0.4.
+            // This radius pass runs with either visual. Each enemy with a collider within 18 units
+            // takes 85 percent of directBeamDamage once, 21.25 at the default 25, with knockback
+            // pointing away from the centre and tilted up by 0.4.
             Collider[] colliders = Physics.OverlapSphere(endPos, 18.0f, enemyLayer);
+            HashSet<EnemyIdentifier> hitEnemies = new HashSet<EnemyIdentifier>();
             foreach (var col in colliders)
             {
                 var target = col.GetComponentInParent<EnemyIdentifier>();
-                if (target != null && !target.dead)
+                if (target != null && !target.dead && hitEnemies.Add(target))
                 {
                     bool wasAlive = !target.dead;
                     Vector3 knockDir = (target.transform.position - endPos).normalized + Vector3.up * 0.4f;
@@ -402,14 +408,17 @@ namespace TouhouWeaponsMod
         private IEnumerator SpawnFallbackNuclearDome(Vector3 center, float maxRadius, float duration)
         {
             GameObject dome = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            // With its collider removed, the expanding sphere is purely visual.
+            // With its collider removed, the expanding sphere is purely visual. It is destroyed
+            // after duration even if switching weapons stops this coroutine.
             GameObject.Destroy(dome.GetComponent<Collider>());
+            GameObject.Destroy(dome, duration);
             dome.transform.position = center;
             var renderer = dome.GetComponent<Renderer>();
             if (renderer != null)
             {
                 renderer.material = new Material(Shader.Find("Sprites/Default"));
                 renderer.material.color = new Color(1f, 0.25f, 0.05f, 0.7f);
+                GameObject.Destroy(renderer.material, duration);
             }
 
             float elapsed = 0f;

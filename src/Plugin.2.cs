@@ -494,9 +494,8 @@ namespace TouhouWeaponsMod
 
         /// <summary>
         /// Casts a sphere of beamRadius from the camera along its forward up to maxRange on the
-        /// enemy layers. Each hit collider is resolved to its EnemyIdentifier and handled
-        /// separately, so an enemy with several colliders in the beam takes damage once per
-        /// collider while it stays alive.
+        /// enemy layers. Each hit collider is resolved to its EnemyIdentifier, and each enemy is
+        /// handled once per tick however many of its colliders the beam covers.
         /// </summary>
         private void DamageAndIgnite()
         {
@@ -507,10 +506,11 @@ namespace TouhouWeaponsMod
             RaycastHit[] hits = Physics.SphereCastAll(cam.position, beamRadius, cam.forward, maxRange, enemyLayer);
 
             float damage = damagePerSecond * tickRate;
+            HashSet<EnemyIdentifier> hitEnemies = new HashSet<EnemyIdentifier>();
             foreach (RaycastHit hit in hits)
             {
                 EnemyIdentifier enemy = hit.collider.GetComponentInParent<EnemyIdentifier>();
-                if (enemy != null && !enemy.dead)
+                if (enemy != null && !enemy.dead && hitEnemies.Add(enemy))
                 {
                     bool wasAlive = !enemy.dead;
                     enemy.DeliverDamage(enemy.gameObject, cam.forward * 8.0f, hit.point, damage, true, 0f, base.gameObject, false, false);
@@ -661,13 +661,14 @@ namespace TouhouWeaponsMod
                 }
             }
 
-            // Melee uses the enemy layer mask and loops per collider, so an enemy with several
-            // colliders in range can be hit, and heal the player, more than once per swing.
+            // Melee uses the enemy layer mask and loops per collider; an enemy with several
+            // colliders in range is hit, and heals the player, once per swing.
             Collider[] enemyColliders = Physics.OverlapSphere(swingCenter, meleeRange, enemyLayer);
+            HashSet<EnemyIdentifier> hitEnemies = new HashSet<EnemyIdentifier>();
             foreach (Collider col in enemyColliders)
             {
                 EnemyIdentifier enemy = col.GetComponentInParent<EnemyIdentifier>();
-                if (enemy != null && !enemy.dead)
+                if (enemy != null && !enemy.dead && hitEnemies.Add(enemy))
                 {
                     bool wasAlive = !enemy.dead;
                     // Knockback is 30 times the camera forward. The hit point is the spot on the
@@ -910,8 +911,8 @@ namespace TouhouWeaponsMod
             float angle = (float)suspendedKnives.Count / maxSuspendedKnives * (float)Math.PI * 2f;
             float expX = Mathf.Cos(angle) * 1.1f;
             float expY = Mathf.Sin(angle) * 1.1f;
-            // The offset uses the camera's right and up axes at spawn time and is stored on the
-            // knife as holdOffset.
+            // The offset uses the camera's right and up axes at spawn time; the knife keeps it in
+            // camera space as holdOffset.
             Vector3 holdOffset = cam.right * expX + cam.up * expY;
 
             Vector3 spawnPos = cam.position + cam.forward * 1.6f + holdOffset;
@@ -920,7 +921,7 @@ namespace TouhouWeaponsMod
             
             proj.isSuspended = true;
             proj.isKillingDoll = true;
-            proj.holdOffset = holdOffset;
+            proj.holdOffset = new Vector3(expX, expY, 0f);
 
             suspendedKnives.Add(proj);
         }

@@ -337,15 +337,19 @@ namespace TouhouWeaponsMod
                 {
                     // Reading r.material gives each renderer its own material instance, so the
                     // shader swap and alpha changes do not touch the prefab's shared material.
+                    // The instance is destroyed with the beam.
                     r.material.shader = Shader.Find("Sprites/Default");
                     var c = r.material.color;
                     c.a = 0.85f;
                     r.material.color = c;
+                    UnityEngine.Object.Destroy(r.material, duration);
                 }
             }
 
-            // The fade lasts 0.25 s for left-click beams and 0.45 s for right-click beams.
+            // The fade lasts 0.25 s for left-click beams and 0.45 s for right-click beams. The
+            // beam is also destroyed then if switching weapons stops the fade.
             base.StartCoroutine(FadeOutWaveTracer(beam, duration));
+            UnityEngine.Object.Destroy(beam, duration);
         }
 
         private IEnumerator FadeOutWaveTracer(GameObject beam, float duration)

@@ -175,11 +175,12 @@ namespace TouhouWeaponsMod
             // Damage is spread over ticks: with the defaults, 10 per second times 0.1 s gives 1
             // damage per tick, ten ticks a second.
             float dmgTick = damagePerSecond * tickRate;
+            HashSet<EnemyIdentifier> hitEnemies = new HashSet<EnemyIdentifier>();
 
             foreach (RaycastHit hit in hits)
             {
                 EnemyIdentifier enemy = hit.collider.GetComponentInParent<EnemyIdentifier>();
-                if (enemy != null && !enemy.dead)
+                if (enemy != null && !enemy.dead && hitEnemies.Add(enemy))
                 {
                     // Captured before DeliverDamage so that comparing it with enemy.dead
                     // afterwards awards the kill points only on the tick that actually killed, not
@@ -298,10 +299,11 @@ namespace TouhouWeaponsMod
 
             // Melee damage sweep
             Collider[] hits = Physics.OverlapSphere(parryOrigin, meleeRange, enemyLayer);
+            HashSet<EnemyIdentifier> hitEnemies = new HashSet<EnemyIdentifier>();
             foreach (Collider hit in hits)
             {
                 EnemyIdentifier enemy = hit.GetComponentInParent<EnemyIdentifier>();
-                if (enemy != null && !enemy.dead)
+                if (enemy != null && !enemy.dead && hitEnemies.Add(enemy))
                 {
                     bool wasAlive = !enemy.dead;
                     enemy.DeliverDamage(enemy.gameObject, camTransform.forward * 30f, hit.ClosestPoint(camTransform.position), meleeDamage, true, 0f, this.gameObject, false, false);
@@ -473,7 +475,7 @@ namespace TouhouWeaponsMod
             SakuyaKnifeProjectile proj = knifeObj.AddComponent<SakuyaKnifeProjectile>();
             proj.isSuspended = true;
             proj.isKillingDoll = true;
-            proj.holdOffset = holdOffset;
+            proj.holdOffset = new Vector3(Mathf.Cos(angleOffset), Mathf.Sin(angleOffset), 0f) * 1.1f;
             suspendedKnives.Add(proj);
         }
 

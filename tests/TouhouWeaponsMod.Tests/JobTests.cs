@@ -11,6 +11,8 @@ namespace TouhouWeaponsMod.Tests
     {
         static int Count(string text) => Regex.Matches(Log, Regex.Escape(text)).Count;
 
+        static bool Left(string prefab) => Object.FindObjectsOfType<GameObject>(true).Any(g => g.name == prefab + "(Clone)");
+
         [Fact]
         public void AwakeSortsEveryBundleAssetIntoItsField()
         {
@@ -129,7 +131,9 @@ namespace TouhouWeaponsMod.Tests
         [Fact]
         public void MasterSparkLaunchesThePlayerAndBurnsAnEnemyTickByTick()
         {
-            Run("press 7", "hold mouse0", "frames 120");
+            Run("press 7", "hold mouse0", "frames 1");
+            Assert.Equal(1, Count("[Game] Filth took"));
+            Run("frames 119");
             Assert.Contains("[Game] Launch", Log);
             Assert.True(Count("[Game] Filth took") > 1);
             Assert.Contains("[Game] Filth burns", Log);
@@ -154,6 +158,13 @@ namespace TouhouWeaponsMod.Tests
             Assert.True(Enemy("Stray").dead);
             Assert.Equal(65, A.Player.hp);
             Assert.Contains("PURIFIED", Log);
+
+            NewArena();
+            A.Player.hp = 50;
+            Enemy("Stray").health = 100;
+            Run("press 7", "press 7", "aim 1 0 0", "hold mouse0", "frames 1");
+            Assert.Equal(95, Enemy("Stray").health, 3);
+            Assert.Equal(65, A.Player.hp);
         }
 
         [Fact]
@@ -179,6 +190,13 @@ namespace TouhouWeaponsMod.Tests
             Run("release mouse1", "frames 60");
             Assert.True(Enemy("Filth").dead);
             Assert.Contains("KILLING DOLL", Log);
+
+            NewArena();
+            Run("press 7", "press 7", "press 7", "frames 1", "aim 1 0 0", "hold mouse1", "frames 30");
+            Transform cam = MonoSingleton<CameraController>.Instance.transform;
+            SakuyaKnifeProjectile[] ring = Object.FindObjectsOfType<SakuyaKnifeProjectile>();
+            Assert.NotEmpty(ring);
+            Assert.All(ring, k => Assert.Equal(1.1f, Vector3.Distance(k.transform.position, cam.position + cam.forward * 1.6f), 3));
         }
 
         void FireRod() => Run("hold mouse0", "frames 1", "release mouse0", "frames 120");
@@ -192,6 +210,12 @@ namespace TouhouWeaponsMod.Tests
             Assert.Contains("[Game] Explosion at (0, 1.5, 6.75), size 14", Log);
             Assert.All(new[] { "Filth", "Stray", "Schism", "Soldier" }, name => Assert.True(Enemy(name).dead));
             Assert.False(Enemy("Maurice").dead);
+
+            NewArena();
+            Enemy("Filth").health = 100;
+            Run("press 8", "frames 1", "hold mouse0", "frames 1", "release mouse0", "frames 100", "press 1", "frames 60");
+            Assert.Equal(44.75f, Enemy("Filth").health, 3);
+            Assert.False(Left("OkuuNuclearBeam"));
         }
 
         [Fact]
@@ -221,6 +245,8 @@ namespace TouhouWeaponsMod.Tests
             Assert.Contains("[Game] Filth took 5 damage", Log);
             Assert.True(Enemy("Filth").dead);
             Assert.Contains("LUNATIC HEADSHOT", Log);
+            Run("release mouse0", "press 1", "frames 60");
+            Assert.False(Left("LunarWaveBeam"));
         }
 
         [Fact]
