@@ -641,7 +641,6 @@ namespace TouhouWeaponsMod
                     projectile.playerBullet = true;
                     projectile.speed *= 2.5f;
                     projectile.damage *= 2.0f;
-                    projectile.explosionEffect = projectile.explosionEffect;
                     projectile.transform.forward = cam.forward;
 
                     if (MonoSingleton<TimeController>.Instance != null)

@@ -282,7 +282,6 @@ namespace TouhouWeaponsMod
                     greenProj.playerBullet = true;
                     greenProj.speed *= 2.5f; 
                     greenProj.damage *= 2.0f;
-                    greenProj.explosionEffect = greenProj.explosionEffect;
                     greenProj.transform.forward = camTransform.forward;
 
                     // Flash, heal and points are granted once per projectile reflected, so several

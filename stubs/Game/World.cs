@@ -23,7 +23,6 @@ public class Projectile : MonoBehaviour
     public bool friendly, undeflectable, playerBullet;
     public float speed = 10f;
     public float damage = 10f;
-    public GameObject explosionEffect;
 
     void Update() => transform.position = transform.position + transform.forward * speed * Time.deltaTime;
 }
