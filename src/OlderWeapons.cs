@@ -275,14 +275,14 @@ namespace TouhouWeaponsMod
             Collider[] projectiles = Physics.OverlapSphere(parryOrigin, parryRadius);
             foreach (Collider pCol in projectiles)
             {
-                Projectile greenProj = pCol.GetComponent<Projectile>();
-                if (greenProj != null && !greenProj.friendly && !greenProj.undeflectable)
+                Projectile projectile = pCol.GetComponent<Projectile>();
+                if (projectile != null && !projectile.friendly && !projectile.undeflectable)
                 {
-                    greenProj.friendly = true;
-                    greenProj.playerBullet = true;
-                    greenProj.speed *= 2.5f; 
-                    greenProj.damage *= 2.0f;
-                    greenProj.transform.forward = camTransform.forward;
+                    projectile.friendly = true;
+                    projectile.playerBullet = true;
+                    projectile.speed *= 2.5f; 
+                    projectile.damage *= 2.0f;
+                    projectile.transform.forward = camTransform.forward;
 
                     // Flash, heal and points are granted once per projectile reflected, so several
                     // at once stack.

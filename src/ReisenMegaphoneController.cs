@@ -364,11 +364,11 @@ namespace TouhouWeaponsMod
                 // This is the elapsed fraction. With duration 0.25 and 0.125 elapsed it is 0.5,
                 // giving 1.3 times the width and opacity 0.425. Mathf.Lerp clamps it once it
                 // passes 1.
-                float alpha = elapsed / duration;
-                float scaleFactor = Mathf.Lerp(1.0f, 1.6f, alpha);
+                float progress = elapsed / duration;
+                float scaleFactor = Mathf.Lerp(1.0f, 1.6f, progress);
                 beam.transform.localScale = new Vector3(startScale.x * scaleFactor, startScale.y * scaleFactor, startScale.z);
 
-                float currentAlpha = Mathf.Lerp(0.85f, 0.0f, alpha);
+                float currentAlpha = Mathf.Lerp(0.85f, 0.0f, progress);
                 foreach (var r in renderers)
                 {
                     if (r != null)
