@@ -83,7 +83,7 @@ namespace TouhouWeaponsMod
 
         private void Start()
         {
-            var allTransforms = base.GetComponentsInChildren<Transform>(true);
+            var allTransforms = GetComponentsInChildren<Transform>(true);
             foreach (var t in allTransforms)
             {
                 if (t == null) continue;

@@ -123,7 +123,7 @@ namespace TouhouWeaponsMod
                 if (!GunControl_Start_Patch.IsSlot8Equipped)
                 {
                     GunControl_Start_Patch.IsSlot8Equipped = true;
-                    TouhouWeaponsMod.GunControl_Update_Patch.UpdateSlot8ActiveState(__instance);
+                    UpdateSlot8ActiveState(__instance);
                 }
                 else
                 {
@@ -133,7 +133,7 @@ namespace TouhouWeaponsMod
                     {
                         // Alternates the index between 0 and 1: from 1, (1 + 1) % 2 gives 0.
                         GunControl_Start_Patch.Slot8Variation = (GunControl_Start_Patch.Slot8Variation + 1) % 2;
-                        TouhouWeaponsMod.GunControl_Update_Patch.UpdateSlot8ActiveState(__instance);
+                        UpdateSlot8ActiveState(__instance);
                     }
                 }
                 // Returning here stops the same press from also reaching the slot 7 or standard
@@ -148,7 +148,7 @@ namespace TouhouWeaponsMod
                 if (GunControl_Start_Patch.ActiveOkuuRod != null && GunControl_Start_Patch.ActiveReisen != null)
                 {
                     GunControl_Start_Patch.Slot8Variation = (GunControl_Start_Patch.Slot8Variation + 1) % 2;
-                    TouhouWeaponsMod.GunControl_Update_Patch.UpdateSlot8ActiveState(__instance);
+                    UpdateSlot8ActiveState(__instance);
                     return;
                 }
             }
@@ -166,14 +166,14 @@ namespace TouhouWeaponsMod
                 if (!GunControl_Start_Patch.IsSlot7Equipped)
                 {
                     GunControl_Start_Patch.IsSlot7Equipped = true;
-                    TouhouWeaponsMod.GunControl_Update_Patch.UpdateSlot7ActiveState(__instance);
+                    UpdateSlot7ActiveState(__instance);
                 }
                 else
                 {
                     // Unlike slot 8, slot 7 cycles with no check that the models exist. From 0 it
                     // goes to 1, then 2, and from 2 back to 0.
                     GunControl_Start_Patch.Slot7Variation = (GunControl_Start_Patch.Slot7Variation + 1) % 3;
-                    TouhouWeaponsMod.GunControl_Update_Patch.UpdateSlot7ActiveState(__instance);
+                    UpdateSlot7ActiveState(__instance);
                 }
                 return;
             }
@@ -181,7 +181,7 @@ namespace TouhouWeaponsMod
             if (GunControl_Start_Patch.IsSlot7Equipped && nextPress)
             {
                 GunControl_Start_Patch.Slot7Variation = (GunControl_Start_Patch.Slot7Variation + 1) % 3;
-                TouhouWeaponsMod.GunControl_Update_Patch.UpdateSlot7ActiveState(__instance);
+                UpdateSlot7ActiveState(__instance);
                 return;
             }
 
@@ -513,7 +513,7 @@ namespace TouhouWeaponsMod
                 if (enemy != null && !enemy.dead && hitEnemies.Add(enemy))
                 {
                     bool wasAlive = !enemy.dead;
-                    enemy.DeliverDamage(enemy.gameObject, cam.forward * 8.0f, hit.point, damage, true, 0f, base.gameObject, false, false);
+                    enemy.DeliverDamage(enemy.gameObject, cam.forward * 8.0f, hit.point, damage, true, 0f, gameObject, false, false);
 
                     // Ignites the first Flammable found under the enemy, passing 4.0 to Burn.
                     Flammable flammable = enemy.GetComponentInChildren<Flammable>();
@@ -527,7 +527,7 @@ namespace TouhouWeaponsMod
                     {
                         if (MonoSingleton<StyleHUD>.Instance != null)
                         {
-                            MonoSingleton<StyleHUD>.Instance.AddPoints(150, "<color=#d142f5>MASTER SPARKED</color><color=#FFFFFF>", base.gameObject, enemy, -1, "", "");
+                            MonoSingleton<StyleHUD>.Instance.AddPoints(150, "<color=#d142f5>MASTER SPARKED</color><color=#FFFFFF>", gameObject, enemy, -1, "", "");
                         }
                     }
                 }
@@ -655,7 +655,7 @@ namespace TouhouWeaponsMod
                     }
                     if (MonoSingleton<StyleHUD>.Instance != null)
                     {
-                        MonoSingleton<StyleHUD>.Instance.AddPoints(100, "<color=#6c14c9>LUNATIC PARRY</color><color=#FFFFFF>", base.gameObject, null, -1, "", "");
+                        MonoSingleton<StyleHUD>.Instance.AddPoints(100, "<color=#6c14c9>LUNATIC PARRY</color><color=#FFFFFF>", gameObject, null, -1, "", "");
                     }
                 }
             }
@@ -672,7 +672,7 @@ namespace TouhouWeaponsMod
                     bool wasAlive = !enemy.dead;
                     // Knockback is 30 times the camera forward. The hit point is the spot on the
                     // collider closest to the camera.
-                    enemy.DeliverDamage(enemy.gameObject, cam.forward * 30.0f, col.ClosestPoint(cam.position), meleeDamage, true, 0f, base.gameObject, false, false);
+                    enemy.DeliverDamage(enemy.gameObject, cam.forward * 30.0f, col.ClosestPoint(cam.position), meleeDamage, true, 0f, gameObject, false, false);
 
                     if (MonoSingleton<NewMovement>.Instance != null)
                     {
@@ -684,7 +684,7 @@ namespace TouhouWeaponsMod
                     {
                         if (MonoSingleton<StyleHUD>.Instance != null)
                         {
-                            MonoSingleton<StyleHUD>.Instance.AddPoints(120, "<color=#6316ab>PURIFIED</color><color=#FFFFFF>", base.gameObject, enemy, -1, "", "");
+                            MonoSingleton<StyleHUD>.Instance.AddPoints(120, "<color=#6316ab>PURIFIED</color><color=#FFFFFF>", gameObject, enemy, -1, "", "");
                         }
                     }
                 }
@@ -706,11 +706,11 @@ namespace TouhouWeaponsMod
                 Quaternion spawnRot = cam.rotation * Quaternion.Euler(0f, angle, 0f);
                 GameObject orb = UnityEngine.Object.Instantiate(Plugin.DanmakuOrbPrefab, cam.position + cam.forward * 0.9f, spawnRot);
                 // Each orb is scaled to 2.5 times unit size, whatever scale the prefab had.
-                orb.transform.localScale = UnityEngine.Vector3.one * 2.5f;
+                orb.transform.localScale = Vector3.one * 2.5f;
 
                 // Adding the component is what gives the spawned orb its movement, lifetime and
                 // hit handling.
-                DanmakuOrbProjectile proj = orb.AddComponent<DanmakuOrbProjectile>();
+                orb.AddComponent<DanmakuOrbProjectile>();
             }
         }
     }
@@ -729,7 +729,7 @@ namespace TouhouWeaponsMod
         {
             // Destruction is scheduled at spawn. At 55 units per second over 3.5 s, an orb travels
             // at most about 192 units.
-            UnityEngine.Object.Destroy(base.gameObject, lifeTime);
+            UnityEngine.Object.Destroy(gameObject, lifeTime);
         }
 
         void Update()
@@ -754,21 +754,21 @@ namespace TouhouWeaponsMod
                 bool wasAlive = !enemy.dead;
                 // Each orb deals damage once and then is destroyed below, so one orb never hits
                 // twice.
-                enemy.DeliverDamage(enemy.gameObject, transform.forward * 6.0f, transform.position, damage, false, 0f, base.gameObject, false, false);
+                enemy.DeliverDamage(enemy.gameObject, transform.forward * 6.0f, transform.position, damage, false, 0f, gameObject, false, false);
 
                 if (wasAlive && enemy.dead)
                 {
                     if (MonoSingleton<StyleHUD>.Instance != null)
                     {
-                        MonoSingleton<StyleHUD>.Instance.AddPoints(100, "<color=#ff1212>BULLET HELL</color><color=#FFFFFF>", base.gameObject, enemy, -1, "", "");
+                        MonoSingleton<StyleHUD>.Instance.AddPoints(100, "<color=#ff1212>BULLET HELL</color><color=#FFFFFF>", gameObject, enemy, -1, "", "");
                     }
                 }
 
-                UnityEngine.Object.Destroy(base.gameObject);
+                UnityEngine.Object.Destroy(gameObject);
             }
             else if (!other.isTrigger)
             {
-                UnityEngine.Object.Destroy(base.gameObject);
+                UnityEngine.Object.Destroy(gameObject);
             }
         }
     }
@@ -907,7 +907,7 @@ namespace TouhouWeaponsMod
             Transform cam = MonoSingleton<CameraController>.Instance.transform;
 
             // Calculate hold offset (propagating in a circle around the camera)
-            float angle = (float)suspendedKnives.Count / maxSuspendedKnives * (float)Math.PI * 2f;
+            float angle = (float)suspendedKnives.Count / maxSuspendedKnives * Mathf.PI * 2f;
             float expX = Mathf.Cos(angle) * 1.1f;
             float expY = Mathf.Sin(angle) * 1.1f;
             // The offset uses the camera's right and up axes at spawn time; the knife keeps it in

@@ -466,7 +466,7 @@ namespace TouhouWeaponsMod
 
             // The count is read before the new knife is added, so the first knife sits at angle 0
             // (camera right) and each next one steps by 2π/12, i.e. 30° with the defaults.
-            float angleOffset = ((float)suspendedKnives.Count / (float)maxSuspendedKnives) * Mathf.PI * 2f;
+            float angleOffset = ((float)suspendedKnives.Count / maxSuspendedKnives) * Mathf.PI * 2f;
             Vector3 holdOffset = (camTransform.right * Mathf.Cos(angleOffset) + camTransform.up * Mathf.Sin(angleOffset)) * 1.1f;
             Vector3 spawnPos = camTransform.position + (camTransform.forward * 1.6f) + holdOffset;
 

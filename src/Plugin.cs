@@ -50,7 +50,7 @@ namespace TouhouWeaponsMod
             // The path is this plugin DLL's directory plus the bundle file name; LoadFromFile
             // returns null when the file is missing or unreadable, and the null checks below then
             // skip all asset work.
-            AssetBundle bundle = AssetBundle.LoadFromFile(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "touhouweapons"));
+            AssetBundle bundle = AssetBundle.LoadFromFile(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "touhouweapons"));
             if (bundle != null)
             {
                 GameObject[] allPrefabs = bundle.LoadAllAssets<GameObject>();
@@ -64,7 +64,7 @@ namespace TouhouWeaponsMod
                     string pname = p.name.ToLower();
                     
                     // Extract sprite from SpriteRenderer so Magenta/Black is fixed
-                    UnityEngine.SpriteRenderer sr = p.GetComponent<UnityEngine.SpriteRenderer>();
+                    SpriteRenderer sr = p.GetComponent<SpriteRenderer>();
                     // A prefab with a SpriteRenderer and sprite is used only as an icon source:
                     // its sprite takes the prefab's name so AssignLoadedSprite can match keywords,
                     // and the else-if chain keeps it out of every prefab field.

@@ -231,7 +231,7 @@ namespace TouhouWeaponsMod
                                 // multiplier, so 2.5 becomes 5.
                                 float baseMultiplier = isHeadshot ? primaryDamage * 2f : primaryDamage;
 
-                                eid.DeliverDamage(eid.gameObject, currentDirection * 15f, hit.point, baseMultiplier, false, 0f, base.gameObject, false, false);
+                                eid.DeliverDamage(eid.gameObject, currentDirection * 15f, hit.point, baseMultiplier, false, 0f, gameObject, false, false);
 
                                 if (wasAlive && eid.dead)
                                 {
@@ -240,7 +240,7 @@ namespace TouhouWeaponsMod
                                         string punchText = isHeadshot ? "<color=#EE66FF>LUNATIC HEADSHOT</color><color=#FFFFFF>" : "<color=#CC55FF>LUNAR WAVE</color><color=#FFFFFF>";
                                         // A headshot kill gives 120 style points, any other kill
                                         // 80.
-                                        MonoSingleton<StyleHUD>.Instance.AddPoints(isHeadshot ? 120 : 80, punchText, base.gameObject, eid, -1, "", "");
+                                        MonoSingleton<StyleHUD>.Instance.AddPoints(isHeadshot ? 120 : 80, punchText, gameObject, eid, -1, "", "");
                                     }
                                 }
 
@@ -253,7 +253,7 @@ namespace TouhouWeaponsMod
                             {
                                 // The piercing shot deals a fixed altPiercingDamage multiplier
                                 // with no headshot bonus, then carries on to the next hit.
-                                eid.DeliverDamage(eid.gameObject, currentDirection * 30f, hit.point, altPiercingDamage, true, 0f, base.gameObject, false, false);
+                                eid.DeliverDamage(eid.gameObject, currentDirection * 30f, hit.point, altPiercingDamage, true, 0f, gameObject, false, false);
 
                                 if (wasAlive && eid.dead)
                                 {
@@ -264,7 +264,7 @@ namespace TouhouWeaponsMod
                                         // enemy therefore gets the multi-pierce label; either
                                         // label gives 160 points.
                                         string punchText = hitEnemies.Count > 1 ? "<color=#FF44FF>MULTI-WAVE PIERCE</color><color=#FFFFFF>" : "<color=#EE44FF>ULTRA SHORT-WAVE</color><color=#FFFFFF>";
-                                        MonoSingleton<StyleHUD>.Instance.AddPoints(160, punchText, base.gameObject, eid, -1, "", "");
+                                        MonoSingleton<StyleHUD>.Instance.AddPoints(160, punchText, gameObject, eid, -1, "", "");
                                     }
                                 }
                             }
@@ -348,7 +348,7 @@ namespace TouhouWeaponsMod
 
             // The fade lasts 0.25 s for left-click beams and 0.45 s for right-click beams. The
             // beam is also destroyed then if switching weapons stops the fade.
-            base.StartCoroutine(FadeOutWaveTracer(beam, duration));
+            StartCoroutine(FadeOutWaveTracer(beam, duration));
             UnityEngine.Object.Destroy(beam, duration);
         }
 

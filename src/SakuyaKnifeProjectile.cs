@@ -51,9 +51,8 @@ namespace TouhouWeaponsMod
         {
             if (isSuspended) return;
 
-            int targetLayer = other.gameObject.layer;
             // Ignores layer 2 and other knives so a volley does not destroy itself.
-            if (targetLayer == 2 || other.GetComponent<SakuyaKnifeProjectile>() != null) return;
+            if (other.gameObject.layer == 2 || other.GetComponent<SakuyaKnifeProjectile>() != null) return;
 
             var enemy = other.GetComponentInParent<EnemyIdentifier>();
             if (enemy != null && !enemy.dead)
