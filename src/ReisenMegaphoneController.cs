@@ -229,9 +229,9 @@ namespace TouhouWeaponsMod
                                 bool isHeadshot = hit.collider.gameObject.name.ToLower().Contains("head");
                                 // A collider whose object name contains "head" doubles the
                                 // multiplier, so 2.5 becomes 5.
-                                float baseMultiplier = isHeadshot ? primaryDamage * 2f : primaryDamage;
+                                float damageMultiplier = isHeadshot ? primaryDamage * 2f : primaryDamage;
 
-                                eid.DeliverDamage(eid.gameObject, currentDirection * 15f, hit.point, baseMultiplier, false, 0f, gameObject, false, false);
+                                eid.DeliverDamage(eid.gameObject, currentDirection * 15f, hit.point, damageMultiplier, false, 0f, gameObject, false, false);
 
                                 if (wasAlive && eid.dead)
                                 {
