@@ -261,6 +261,8 @@ namespace TouhouWeaponsMod
             if (Plugin.OkuuBeamPrefab == null) return;
             float distance = Vector3.Distance(start, end);
             if (distance < 0.1f) return;
+            // The fade's length, which also bounds the beam's and its material copy's lives.
+            float fadeDuration = 0.65f;
 
             GameObject beamObj = GameObject.Instantiate(Plugin.OkuuBeamPrefab, start, Quaternion.LookRotation(end - start));
             // Only z scales with length, so a 50-unit segment gets a z scale of 0.5 and the width
@@ -278,14 +280,14 @@ namespace TouhouWeaponsMod
                     {
                         r.material.shader = Shader.Find("Sprites/Default");
                         r.material.color = new Color(1f, 0.35f, 0.05f, 0.22f);
-                        GameObject.Destroy(r.material, 0.65f);
+                        GameObject.Destroy(r.material, fadeDuration);
                     }
                 }
             }
 
             // Destroyed after the fade even if switching weapons stops the coroutine.
-            StartCoroutine(FadeOutBeam(beamObj, 0.65f));
-            GameObject.Destroy(beamObj, 0.65f);
+            StartCoroutine(FadeOutBeam(beamObj, fadeDuration));
+            GameObject.Destroy(beamObj, fadeDuration);
         }
 
         private void DamageEnemiesAlongSegment(Vector3 start, Vector3 dir, float distance)
